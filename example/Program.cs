@@ -13,11 +13,12 @@ namespace EnvironmentUICustomInstaller
                 var pair = arg.TrimStart('/', '-').Split(new[] { '=' }, 2);
                 context.Parameters[pair[0]] = pair.Length > 1 ? pair[1] : "";
             }
-            var installer = new ClickOnceInstaller { Context = context };
-            if (context.Parameters.ContainsKey("u")) {
-                installer.Uninstall(null);
-            } else {
-                installer.Install(new Hashtable());
+            using (var installer = new ClickOnceInstaller { Context = context }) {
+                if (context.Parameters.ContainsKey("u")) {
+                    installer.Uninstall(null);
+                } else {
+                    installer.Install(new Hashtable());
+                }
             }
         }
     }

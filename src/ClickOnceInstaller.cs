@@ -136,6 +136,8 @@ namespace EnvironmentUICustomInstaller
         {
             if (disposing && components != null) {
                 components.Dispose();
+                this.ClickOnce?.Dispose();
+                this.ResetEvent.Dispose();
             }
             base.Dispose(disposing);
         }

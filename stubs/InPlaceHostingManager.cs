@@ -19,7 +19,7 @@ namespace System.Deployment.Application
         public DownloadApplicationCompletedEventArgs(Exception error) : base(error, false, null) { }
     }
 
-    public class InPlaceHostingManager
+    public class InPlaceHostingManager : IDisposable
     {
         private readonly Uri deploymentManifest;
         private XDocument manifest;
@@ -59,6 +59,9 @@ namespace System.Deployment.Application
                 }
             }, error => this.DownloadApplicationCompleted?.Invoke(this, new DownloadApplicationCompletedEventArgs(error)));
         }
+
+        // Holds nothing to release.
+        public void Dispose() { }
 
         private static void Start(Action work, Action<Exception> completed)
         {

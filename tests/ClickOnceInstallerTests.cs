@@ -13,9 +13,7 @@ public class ClickOnceInstallerTests
     private static ClickOnceInstaller Installer(string deploymentManifest)
     {
         var context = new InstallContext();
-        if (deploymentManifest != null) {
-            context.Parameters["deploymentManifest"] = deploymentManifest;
-        }
+        context.Parameters["deploymentManifest"] = deploymentManifest;
         return new ClickOnceInstaller { Context = context };
     }
 
